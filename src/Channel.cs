@@ -24,7 +24,16 @@ class Channel
     public void run(string host, int port)
     {
         // start a new ssl connection
-        sslClient = new SslTcpClient(host,port);
+        try
+        {
+            sslClient = new SslTcpClient(host,port);
+        }
+        catch
+        {
+            // No server or no handshake: end the pending accept and close that connection too.
+            ((TcpListener)result.AsyncState).EndAcceptTcpClient(result).Close();
+            throw;
+        }
         sslStream = sslClient.getStream();
 
         // Accept the async connection (from a software.)
@@ -39,6 +48,7 @@ class Channel
         // create a background thread which receives from client
         // and sends to the server.
         Thread t = new Thread (receiverThreadCallback);
+        t.IsBackground = true;
 
         // Both loops close every stream when they end, so whichever side stops first breaks the
         // other thread's blocking Read too.

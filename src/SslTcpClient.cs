@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.IO;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
@@ -49,6 +50,11 @@ public class SslTcpClient {
             // On failed authentication the TCP connection is closed, but the constructor still
             // returns normally.
             client.Close();
+        }
+        catch (IOException) {
+            // The server dropped the connection during the handshake.
+            client.Close();
+            throw;
         }
     }
 

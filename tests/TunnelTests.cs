@@ -34,26 +34,29 @@ public class TunnelTests
     }
 
     [Fact]
-    public void RefusesServerWithUntrustedCertificate()
+    public void ClosesClientWhenServerIsUntrustedOrUnreachable()
     {
         using var server = new TlsServer(MakeCertificate(false));
         using var program = new TunnelProgram();
-        int port = FreePort();
-        program.Send($"a:{port}:localhost:{server.Port}");
+        int untrusted = FreePort(), unreachable = FreePort();
+        program.Send($"a:{untrusted}:localhost:{server.Port}", $"a:{unreachable}:localhost:{FreePort()}");
 
-        using TcpClient client = Connect(port);
-        NetworkStream stream = client.GetStream();
-        stream.Write(Encoding.ASCII.GetBytes("secret"));
-        int count;
-        try
+        foreach (int port in new[] { untrusted, unreachable })
         {
-            count = stream.Read(new byte[16]);
+            using TcpClient client = Connect(port);
+            NetworkStream stream = client.GetStream();
+            stream.Write(Encoding.ASCII.GetBytes("secret"));
+            int count;
+            try
+            {
+                count = stream.Read(new byte[16]);
+            }
+            catch (IOException e) when (e.InnerException is SocketException { SocketErrorCode: SocketError.ConnectionReset })
+            {
+                count = 0;
+            }
+            Assert.Equal(0, count);
         }
-        catch (IOException e) when (e.InnerException is SocketException { SocketErrorCode: SocketError.ConnectionReset })
-        {
-            count = 0;
-        }
-        Assert.Equal(0, count);
         Assert.Equal("", server.Received);
     }
 
@@ -78,7 +81,10 @@ public class TunnelTests
         using var program = new TunnelProgram();
         int port = FreePort();
         program.Send($"a:{port}:localhost:{server.Port}");
-        Connect(port).Dispose();
+        // A connection still open through the tunnel doesn't keep the program running.
+        using TcpClient open = Connect(port);
+        open.GetStream().Write(Encoding.ASCII.GetBytes("open"));
+        open.GetStream().ReadExactly(new byte[4]);
 
         program.Send("QUIT");
         Assert.True(program.Process.WaitForExit(5000));
